@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 
 class Program
 {
-    private const string serverUrl = "https://updates.example";
+    private static readonly string serverUrl = Environment.GetEnvironmentVariable("UPDATE_SERVER_URL") ?? "https://updates.example";
     private const string localFileName = "Data\\Patch-Z.MPQ";
     private const string executableName = "Wow.exe";
 
