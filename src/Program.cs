@@ -44,9 +44,9 @@ class Program
             {
                 LaunchExecutable();
             }
-            catch (Exception)
+            catch (Exception launchEx)
             {
-                Console.WriteLine($"Error: {ex.Message}");
+                Console.WriteLine($"Error: {launchEx.Message}");
             }
         }
     }

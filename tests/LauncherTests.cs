@@ -51,7 +51,7 @@ public class LauncherTests
             }
         }) { IsBackground = true }.Start();
 
-        string Run()
+        string Run(string shown = "Wow.exe stand-in started")
         {
             var start = new ProcessStartInfo("dotnet", "Launcher.dll") { WorkingDirectory = dir, RedirectStandardOutput = true };
             start.Environment["UPDATE_SERVER_URL"] = url;
@@ -59,7 +59,7 @@ public class LauncherTests
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                Assert.Contains("Wow.exe stand-in started", output);
+                Assert.Contains(shown, output);
                 return output;
             }
         }
@@ -72,5 +72,7 @@ public class LauncherTests
         Assert.Equal("123456789", File.ReadAllText(patch));
         listener.Stop();
         Assert.Contains("Error:", Run());
+        File.Delete(Path.Combine(dir, "Wow.exe"));
+        Run("'Wow.exe'");
     }
 }
