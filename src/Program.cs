@@ -74,8 +74,7 @@ class Program
         using (var stream = File.OpenRead(filePath))
         {
             var crc32 = new Crc32();
-            var crc32Checksum = BitConverter.ToString(crc32.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
-            return crc32Checksum;
+            return BitConverter.ToString(crc32.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         }
     }
 
