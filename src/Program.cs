@@ -114,7 +114,7 @@ public class Crc32 : HashAlgorithm
     {
         for (var i = ibStart; i < ibStart + cbSize; i++)
         {
-            var index = (byte)((_crc ^ array[i]) & 0xFF);
+            var index = (_crc ^ array[i]) & 0xFF;
             _crc = (_crc >> 8) ^ Table[index];
         }
     }
